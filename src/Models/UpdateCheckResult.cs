@@ -1,0 +1,3 @@
+namespace QuayManHinh.Models;
+
+public sealed record UpdateCheckResult(bool IsUpdateAvailable, string? DownloadUrl, string Message);
