@@ -37,7 +37,6 @@ public sealed class RecordingService : IDisposable
         await _gate.WaitAsync();
         try
         {
-            if (IsRecording) return;
             _workFolder = Path.Combine(Path.GetTempPath(), "QuayManHinh", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_workFolder);
             _region = region;
