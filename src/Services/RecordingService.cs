@@ -200,6 +200,7 @@ public sealed class RecordingService : IDisposable
         if (_segmentProcess is { } ffmpeg)
         {
             ffmpeg.Kill();
+            ffmpeg.WaitForExit(); // releases the segment file before the work folder is deleted
             ffmpeg.Dispose();
             _segmentProcess = null;
         }
