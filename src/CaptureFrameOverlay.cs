@@ -1,7 +1,6 @@
 using QuayManHinh.Models;
 using System.Windows;
 using System.Windows.Interop;
-using System.Windows.Media;
 
 namespace QuayManHinh;
 
