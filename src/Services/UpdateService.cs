@@ -27,13 +27,13 @@ public sealed class UpdateService
 
     public string ManifestUrl { get; private set; }
 
-    /// <summary>Uses the source for this session; empty clears it.</summary>
+    /// <summary>Uses the source for this session; empty clears it. Plain http only for this machine: the manifest carries the hash.</summary>
     public void SaveManifestUrl(string text)
     {
         var url = text.Trim();
         if (url.Length > 0 && !(Uri.TryCreate(url, UriKind.Absolute, out var uri)
-                                && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)))
-            throw new ArgumentException("Nguồn cập nhật phải là địa chỉ http hoặc https.");
+                                && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)))
+            throw new ArgumentException("Nguồn cập nhật phải là địa chỉ https (http chỉ dùng cho máy này).");
         ManifestUrl = url;
     }
 

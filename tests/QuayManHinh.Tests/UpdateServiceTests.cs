@@ -92,12 +92,14 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task SourceMustBeHttpAndEmptyMeansNotConfigured()
+    public async Task SourceMustBeHttpsOrThisMachineAndEmptyMeansNotConfigured()
     {
-        var updates = new UpdateService(_baseUrl, "1.0.0", _baseUrl + "manifest.json");
+        var updates = new UpdateService(_baseUrl, "1.0.0", null);
 
         Assert.Throws<ArgumentException>(() => updates.SaveManifestUrl("ftp://127.0.0.1/manifest.json"));
         Assert.Throws<ArgumentException>(() => updates.SaveManifestUrl("manifest.json"));
+        Assert.Throws<ArgumentException>(() => updates.SaveManifestUrl("http://example.com/manifest.json"));
+        updates.SaveManifestUrl(_baseUrl + "manifest.json");
         Assert.Equal(_baseUrl + "manifest.json", updates.ManifestUrl);
         updates.SaveManifestUrl("   ");
         var result = await updates.CheckAsync();
