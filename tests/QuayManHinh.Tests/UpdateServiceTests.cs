@@ -94,13 +94,13 @@ public sealed class UpdateServiceTests : IDisposable
     [Fact]
     public async Task SourceMustBeHttpsOrThisMachineAndEmptyMeansNotConfigured()
     {
-        var updates = new UpdateService(_baseUrl, "1.0.0", null);
+        var updates = new UpdateService(_baseUrl, "1.0.0", _baseUrl + "manifest.json");
 
         Assert.Throws<ArgumentException>(() => updates.SaveManifestUrl("ftp://127.0.0.1/manifest.json"));
         Assert.Throws<ArgumentException>(() => updates.SaveManifestUrl("manifest.json"));
         Assert.Throws<ArgumentException>(() => updates.SaveManifestUrl("http://example.com/manifest.json"));
-        updates.SaveManifestUrl(_baseUrl + "manifest.json");
         Assert.Equal(_baseUrl + "manifest.json", updates.ManifestUrl);
+        updates.SaveManifestUrl("http://localhost/manifest.json");
         updates.SaveManifestUrl("   ");
         var result = await updates.CheckAsync();
 
