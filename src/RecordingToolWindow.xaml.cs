@@ -7,13 +7,13 @@ namespace QuayManHinh;
 
 public partial class RecordingToolWindow : Window
 {
-    private readonly Stopwatch _elapsed = new();
+    private readonly Stopwatch _clock = new();
     private readonly DispatcherTimer _clockTimer = new() { Interval = TimeSpan.FromMilliseconds(500) };
 
     public RecordingToolWindow()
     {
         InitializeComponent();
-        _clockTimer.Tick += (_, _) => ElapsedText.Text = _elapsed.Elapsed.ToString(@"hh\:mm\:ss");
+        _clockTimer.Tick += (_, _) => ElapsedText.Text = _clock.Elapsed.ToString(@"hh\:mm\:ss");
     }
 
     public event EventHandler? PauseToggled;
@@ -21,7 +21,7 @@ public partial class RecordingToolWindow : Window
 
     public void StartClock()
     {
-        _elapsed.Reset();
+        _clock.Reset();
         ElapsedText.Text = "00:00:00";
         SetPausedState(false);
         _clockTimer.Start();
@@ -30,7 +30,7 @@ public partial class RecordingToolWindow : Window
 
     public void StopClock()
     {
-        _elapsed.Stop();
+        _clock.Stop();
         _clockTimer.Stop();
         Hide();
     }
@@ -38,8 +38,8 @@ public partial class RecordingToolWindow : Window
     public void SetPausedState(bool isPaused)
     {
         PauseButton.Content = isPaused ? "Tiếp tục" : "Tạm dừng";
-        if (isPaused) _elapsed.Stop();
-        else _elapsed.Start();
+        if (isPaused) _clock.Stop();
+        else _clock.Start();
     }
 
     private void PauseButton_Click(object sender, RoutedEventArgs e) => PauseToggled?.Invoke(this, EventArgs.Empty);
